@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using BepInEx.Core.Logging.Interpolation;
 using Cysharp.Threading.Tasks;
+using Cysharp.Threading.Tasks.CompilerServices;
 using Nivalis.GhostSystem.CustomerLoop;
 
 namespace NivalisSlowDays {
@@ -44,6 +45,17 @@ namespace NivalisSlowDays {
 			// expedited.
 			acceleratedTime = null;
 			return true;
+		}
+
+		/// <summary>
+		/// Finishes the delay that the running hour task awaits, so the hour completes while the
+		/// Wait window keeps the clock paused; the task then resumes in the player loop.
+		/// </summary>
+		static void ExpediteOwnedDelay() {
+			var runner = task.source.Cast<AsyncUniTask<VenueManager._HourlyUpdateTask_d__49>>();
+			var delay = NativeHourState.Read(runner).__u__1.task.source.Cast<UniTask.DelayPromise>();
+			acceleratedTime ??= Stopwatch.StartNew();
+			delay.elapsed = delay.delayTimeSpan;
 		}
 
 		internal static void Poll() {

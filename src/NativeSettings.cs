@@ -119,6 +119,104 @@ internal static partial class NativeSettings
     internal static bool Pressed =>
         inputReady && action != null && inputSubscriptions?.Active == true &&
         controls.PollBindings(action);
+    /// <summary>
+    /// Adds the clock-rate row once per gameplay screen (BeforeDisplay runs on every show): a copy
+    /// of one of its slider rows, covering 0 to 2 in tenths, with an exact text field.
+    /// </summary>
+    internal static void Attach(GameplaySettingsUI settings)
+    {
+        if (settings._elements.Any(element => element != null && element.gameObject.name == RateName))
+        {
+            return;
+        }
+
+        var source = settings._elements.Select(element => element?.TryCast<SliderSettingUI>())
+            .FirstOrDefault(element => element != null)
+            ?? throw new InvalidOperationException("Native Settings has no slider row to copy.");
+        var row = CloneRow(source.gameObject, settings.transform);
+        row.name = RateName;
+        row.transform.GetChild(0).GetComponent<TextMeshProUGUI>().text = "CLOCK RATE";
+        var setting = row.GetComponent<SliderSettingUI>();
+        setting.slider.wholeNumbers = false;
+        setting.slider.minValue = 0f;
+        setting.slider.maxValue = 2f;
+        setting.step = 0.1f;
+        setting.format = "0.0x";
+        setting.slider.SetValueWithoutNotify(Plugin.Rate.Value);
+        setting.slider.onValueChanged.AddListener((UnityEngine.Events.UnityAction<float>)(System.Action<float>)((value) =>
+        {
+            Plugin.Rate.Value = TimePolicy.SnapRate(value);
+            Plugin.Rate.ConfigFile.Save();
+        }));
+        AddPreciseValue(setting);
+        RegisterRow(row);
+        PlaceRow(row, source.gameObject);
+        // Beside its source row.
+        row.transform.SetSiblingIndex(source.transform.GetSiblingIndex() + 1);
+        row.SetActive(true);
+        settings._elements = settings._elements.Append(setting).ToArray();
+        rows.Add(row);
+    }
+
+    /// <summary>
+    /// Adds the WAIT rebinding row once per Controls screen: a copy of one of its rebind rows,
+    /// pointed at the registered Wait action. Until the Wait input is ready and the screen is
+    /// active, the screen waits in pendingControls and shows the input status instead.
+    /// </summary>
+    internal static void Attach(ControlsSettingsUI settings)
+    {
+        if (settings.controls.Any(control => control != null && control.gameObject.name == WaitName))
+        {
+            return;
+        }
+
+        var source = settings.controls.FirstOrDefault(control => control != null)
+            ?? throw new InvalidOperationException("Native Controls has no rebind row to copy.");
+        var status = inputStatusRows.Find(row => row != null && row.transform.IsChildOf(settings.transform));
+        if (!inputReady || !settings.gameObject.activeInHierarchy)
+        {
+            if (!pendingControls.Contains(settings))
+            {
+                pendingControls.Add(settings);
+            }
+
+            if (status == null)
+            {
+                // The status row is a copy of the source row without its rebinding behaviour.
+                status = CloneRow(source.gameObject, settings.transform);
+                status.name = WaitName + ".Status";
+                UnityEngine.Object.Destroy(status.GetComponent<InputRebindUI>());
+                RegisterRow(status);
+                status.transform.SetParent(source.transform.parent, false);
+                status.SetActive(true);
+                inputStatusRows.Add(status);
+            }
+
+            status.transform.GetChild(0).GetComponent<TextMeshProUGUI>().text = "WAIT INPUT: " + InputStatus.ToUpperInvariant();
+            return;
+        }
+
+        if (status != null)
+        {
+            inputStatusRows.Remove(status);
+            RetireInputStatus(status);
+        }
+
+        var row = CloneRow(source.gameObject, settings.transform);
+        row.name = WaitName;
+        var rebind = row.GetComponent<InputRebindUI>();
+        rebind.action.actionReference = reference;
+        rebind.actionName = waitText ??= new LocObjRef<LocStringSingle>(new LocStringSingle("WAIT"));
+        RegisterRow(row);
+        PlaceRow(row, source.gameObject);
+        row.transform.SetSiblingIndex(source.transform.GetSiblingIndex() + 1);
+        row.SetActive(true);
+        settings.controls.Add(rebind);
+        rows.Add(row);
+        rebind.UpdateText();
+        rebind.UpdateBindingDisplayUI();
+    }
+
     private static GameObject CloneRow(GameObject original, Transform staging)
     {
         var clone = UnityEngine.Object.Instantiate(original, staging, false);

@@ -204,6 +204,19 @@ namespace NivalisSlowDays
 
         public void Awake() => Current = this;
 
+        /// <summary>
+        /// A save is loaded and normal gameplay runs: the managers the window uses exist, the local
+        /// player and its character exist, and no gameplay unload, scene load or save load is under
+        /// way.
+        /// </summary>
+        [HideFromIl2Cpp]
+        internal static bool GameplayReady() =>
+            !GameSceneManager.IsUnloadingGameplay &&
+            !(GameSceneManager.InstanceExist() && GameSceneManager.Instance.IsLoading) &&
+            !(ManagersBootstrap.InstanceExist() && ManagersBootstrap.Instance.IsLoadingSaveFile) &&
+            TimeOfDayManager.InstanceExist() && PlayerInputManager.InstanceExist() &&
+            PlayerManager.InstanceExist() && PlayerManager.Instance.LocalPlayer?.Character != null;
+
         [HideFromIl2Cpp]
         private static string BlockReason()
         {

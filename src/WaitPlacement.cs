@@ -22,6 +22,49 @@ namespace NivalisSlowDays
         }
 
         /// <summary>
+        /// Keeps the character where it stands when that spot is on the NavMesh and clear, else moves
+        /// it to the nearest clear point found step by step; then reserves its volume there. Clear
+        /// means its capsule overlaps no other character's and no reservation, and the point's area
+        /// costs no more than the area it stood in.
+        /// </summary>
+        internal static IEnumerable<byte> Place(Character character, PlacementReservations reservations)
+        {
+            var volume = Volume(character);
+            var origin = Numerics(character.ThisTransform.position);
+            var agent = character.Movement.Agent;
+            var others = new List<PlacementCapsule>();
+            foreach (var other in CharacterSnapshot())
+                if (other != null && other.Pointer != character.Pointer && other.isActiveAndEnabled) others.Add(Volume(other));
+            bool bound = agent.isActiveAndEnabled && agent.isOnNavMesh;
+            // The hit's mask has the single bit of its area.
+            float Cost(int mask) => PlacementCosts.Read(BitOperations.TrailingZeroCount(mask), bound, agent.GetAreaCost,
+                UnityEngine.AI.NavMesh.GetAreaCost);
+            float limit = UnityEngine.AI.NavMesh.SamplePositionFilter(Unity(origin), out var start, 0.5f, agent.agentTypeID, agent.areaMask)
+                ? Cost(start.mask) : float.PositiveInfinity;
+            Vector3? Project(Vector3 point) =>
+                UnityEngine.AI.NavMesh.SamplePositionFilter(Unity(point), out var hit, 0.5f, agent.agentTypeID, agent.areaMask) &&
+                Cost(hit.mask) <= limit ? Numerics(hit.position) : null;
+            bool Clear(Vector3 point)
+            {
+                var moved = volume.Offset(point - origin);
+                return !reservations.Overlaps(moved) && !others.Exists(moved.Overlaps);
+            }
+            var projected = Project(origin);
+            Vector3? target = null;
+            if (PlacementSearch.CanRetainOrigin(origin, projected, Clear)) target = origin;
+            else foreach (var step in PlacementSearch.FindSteps(origin, Project, Clear, found => target = found)) yield return step;
+            if (target == null)
+                throw new System.InvalidOperationException("Wait placement found no clear floor near " + character.name + ".");
+            if (target.Value != origin)
+            {
+                if (agent.isActiveAndEnabled && agent.isOnNavMesh && !agent.Warp(Unity(target.Value)))
+                    throw new System.InvalidOperationException("Wait placement warp failed for " + character.name + ".");
+                character.ThisTransform.position = Unity(target.Value);
+            }
+            reservations.Reserve(character.Pointer, volume.Offset(target.Value - origin));
+        }
+
+        /// <summary>
         /// Copies the instance collection into a list, so callers can iterate it while characters
         /// are added or removed.
         /// </summary>

@@ -14,6 +14,15 @@ namespace NivalisSlowDays
         private static readonly HashSet<IntPtr> resetting = new HashSet<IntPtr>();
 
         /// <summary>
+        /// NPC presentation is held while the wait runs, except for the character whose placed view
+        /// SyncPlacedView is restoring, so its own snap runs. The player is never held.
+        /// </summary>
+        internal static bool Hold(Character character) =>
+            Active && character.Pointer != restoring && character.TryCast<PlayerCharacter>() == null;
+
+        internal static bool Hold(Agent agent) => agent.Character != null && Hold(agent.Character);
+
+        /// <summary>
         /// Tasks are held as well for the character currently being prepared.
         /// </summary>
         internal static bool HoldTask(Character character) =>
@@ -49,6 +58,55 @@ namespace NivalisSlowDays
         {
             // Runs every resume step to the end in one call.
             foreach (var _ in ResumeSteps()) { }
+        }
+
+        /// <summary>
+        /// One yield per step. Brings back every NPC view, one after another, then the released
+        /// items; a failing NPC is collected and the others go on. The hold ends with Abandon, and
+        /// the collected failures are thrown together.
+        /// </summary>
+        internal static IEnumerable<byte> ResumeSteps()
+        {
+            var errors = new List<Exception>();
+            // Recorded up front, so a view rebound to another NPC meanwhile is skipped.
+            var actors = LiveAgents().ConvertAll(agent => new WaitActor(agent));
+            var reservations = new PlacementReservations();
+            foreach (var actor in actors)
+            {
+                var steps = Restore(actor, reservations).GetEnumerator();
+                try
+                {
+                    while (MoveNext(steps, errors)) yield return 0;
+                }
+                finally
+                {
+                    preparing = IntPtr.Zero;
+                    steps.Dispose();
+                }
+            }
+            var released = WaitAttachments.SyncReleasedSteps().GetEnumerator();
+            while (MoveNext(released, errors)) yield return 0;
+            Abandon();
+            if (errors.Count > 0)
+                throw new AggregateException("Wait: NPC presentation restore was incomplete.", errors);
+        }
+
+        private static IEnumerable<byte> Restore(WaitActor actor, PlacementReservations reservations)
+        {
+            if (!actor.IsCurrent) yield break;
+            var character = actor.Character;
+            preparing = character.Pointer;
+            // A walking NPC goes back on its route; one at a venue stands on its service floor.
+            if (character.Movement.Path?.status == UnityEngine.AI.NavMeshPathStatus.PathComplete)
+                WaitMovement.RestoreRoute(character);
+            else
+                WaitMovement.RestoreServiceFloor(character);
+            yield return 0;
+            foreach (var step in WaitPlacement.Place(character, reservations)) yield return step;
+            if (!actor.IsCurrent) yield break;
+            SyncPlacedView(actor.Agent);
+            WaitAttachments.Restore(character);
+            yield return 0;
         }
 
         internal static void SyncPlacedView(Agent agent)

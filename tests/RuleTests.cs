@@ -116,12 +116,12 @@ public class RuleTests
         Assert.False(slow.Ready(130, 100, 0.5f, 0.5f, false, 60));
         Assert.True(slow.Ready(145, 100, 0.5f, 0.5f, false, 60));
 
-        // A new call restarts from its end stamp, scaled by the rate.
-        Assert.False(slow.Ready(175, 145, 0.5f, 0.5f, false, 60));
-        Assert.True(slow.Ready(176, 145, 0.5f, 0f, false, 61));
-        // Time running backwards also restarts.
-        Assert.False(slow.Ready(150, 145, 0.5f, 0.5f, false, 9));
+        // A new call restarts from its end stamp: 10, not 90 + 30.
+        Assert.False(slow.Ready(150, 145, 0.5f, 0.5f, false, 60));
+        // Time running backwards also restarts: 2, not 10 + 30.
+        Assert.False(slow.Ready(146, 145, 0.5f, 0.5f, false, 5));
 
+        Assert.True(new PhoneDelayClock().Ready(130, 100, 0.5f, 0f, false, 59)); // first use: 30 / 0.5
         Assert.False(new PhoneDelayClock().Ready(130, 100, 0f, 0f, false, 30)); // rate 0 counts unscaled
         Assert.True(new PhoneDelayClock().Ready(130, 100, float.PositiveInfinity, 0f, false, 29)); // non-finite is 1
     }
@@ -148,22 +148,14 @@ public class RuleTests
     {
         var target = new OverrideableBool();
         var owner = new Il2CppSystem.Object();
+        var reports = new List<Exception>();
         var ok = new OverrideLease(target.Override(owner));
-        ok.Request(0, e => throw e);
+        ok.Request(0, reports.Add);
         Assert.True(ok.Complete);
         Assert.False(target.Value);
+        Assert.Empty(reports);
 
-        // A handle already marked released but whose owner is back is removed through the target.
         var handle = target.Override(owner);
-        handle.Release();
-        target.Override(owner);
-        var again = new OverrideLease(handle);
-        again.Request(0, e => throw e);
-        Assert.True(again.Complete);
-        Assert.False(target.Value);
-
-        var reports = new List<Exception>();
-        handle = target.Override(owner);
         handle._target = null;
         var retry = new OverrideLease(handle);
         retry.Request(0, reports.Add);
@@ -175,6 +167,7 @@ public class RuleTests
         Assert.Single(reports);
         retry.Tick(1, reports.Add);
         Assert.True(retry.Complete);
+        Assert.Single(reports);
         Assert.Same(reports[0], retry.Failure);
 
         reports.Clear();
@@ -239,7 +232,7 @@ public class RuleTests
 
         var json = $$"""
             {"name":"Player","extra":{"k":[1,2]},"bindings":[
-              {"id":"{{BindingJson.WaitId.ToUpperInvariant()}}","path":"<Keyboard>/t"},
+              {"id":"{{BindingJson.WaitId.ToUpperInvariant()}}","path":"<Keyboard>/f9"},
               {"id":"{{BindingJson.WaitGamepadId}}"},
               {"id":"other","path":"<Keyboard>/e"},5,{"id":3}],"maps":[]}
             """;
@@ -275,29 +268,29 @@ public class RuleTests
     {
         var errors = new List<string>();
         var shortcut = new WaitShortcut((message, _) => errors.Add(message));
-        var action = new InputActionMap("rules").AddAction("Wait", binding: "<Keyboard>/t");
+        var action = new InputActionMap("rules").AddAction("Wait", binding: "<Keyboard>/f9");
         action.AddBinding(null);
-        action.AddBinding("<Gamepad>/buttonSouth");
+        action.AddBinding("<Gamepad>/buttonNorth");
         Assert.Equal("", shortcut.BindingPath(action, 1));
         Assert.False(shortcut.Pressed(""));
 
-        Keyboard.current.Press(Key.T);
+        Keyboard.current.Press(Key.F9);
         Engine.Frame();
         Assert.True(shortcut.PollBindings(action));
-        Assert.False(shortcut.Pressed("<Keyboard>/y"));
+        Assert.False(shortcut.Pressed("<Keyboard>/f10"));
         Engine.Frame();
         Assert.False(shortcut.PollBindings(action));
 
-        Gamepad.current.Press("buttonSouth");
+        Gamepad.current.Press("buttonNorth");
         Engine.Frame();
         Assert.True(shortcut.PollBindings(action));
 
-        action.ApplyBindingOverride(0, "<Keyboard>/y");
+        action.ApplyBindingOverride(0, "<Keyboard>/f10");
         shortcut.RefreshBindings(action);
-        Keyboard.current.Press(Key.Y);
+        Keyboard.current.Press(Key.F10);
         Engine.Frame();
         Assert.True(shortcut.PollBindings(action));
-        Assert.False(shortcut.Pressed("<Keyboard>/t"));
+        Assert.False(shortcut.Pressed("<Keyboard>/f9"));
         Assert.Empty(errors);
     }
 

@@ -170,9 +170,7 @@ public class JobTests
     {
         using var game = new Session();
         int start = TimeOfDayManager.TotalGameSeconds;
-        game.Press(Key.T);
-        City.Type("hours", "8");
-        City.Click("WAIT");
+        game.StartWait("8");
         City.Click("CANCEL WAIT");
         game.FramesUntil(() => !TimeController.Current.Busy);
         Assert.Contains("Waiting cancelled. Time already passed is retained.", Session.Window);
@@ -301,9 +299,7 @@ public class JobTests
         using var game = new Session();
         City.OpenSettings("Gameplay");
         City.CloseSettings();
-        game.Press(Key.T);
-        City.Type("hours", "8");
-        City.Click("WAIT");
+        game.StartWait("8");
         Assert.False(game.Plugin.Unload());
         game.FramesUntil(() => !TimeController.Current.Busy);
         game.Press(Key.Escape);
@@ -320,9 +316,7 @@ public class JobTests
     {
         using var game = new Session();
         var clock = TimeOfDayManager.Instance;
-        game.Press(Key.T);
-        City.Type("hours", "8");
-        City.Click("WAIT");
+        game.StartWait("8");
         City.LoadSave();
         game.Frames(5);
         Assert.False(clock.IsPaused);

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Nivalis;
-using NivalisSlowDays;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -164,7 +163,7 @@ public class RuleTests
         retry.Request(0.5, reports.Add); // idempotent: no second attempt
         handle._target = target;
         retry.Tick(0.99, reports.Add);
-        Assert.Single(reports);
+        Assert.False(retry.Complete);
         retry.Tick(1, reports.Add);
         Assert.True(retry.Complete);
         Assert.Single(reports);
@@ -203,8 +202,10 @@ public class RuleTests
         Assert.Equal(new[] { "+d", "+c", "-d", "-c" }, log);
         Assert.Same(error, Assert.Throws<InvalidOperationException>(broken.Start).InnerException);
 
+        log.Clear();
         failOn.UnionWith(new[] { "+x", "-d" });
         Assert.Equal(2, Assert.Throws<AggregateException>(Make().Start).InnerExceptions.Count);
+        Assert.Equal(new[] { "+d", "+c", "+x", "-d", "-c", "-x" }, log);
 
         log.Clear();
         var subs = Make();

@@ -42,12 +42,18 @@ internal sealed class Session : IDisposable
 
     internal void Press(Key key) { Keyboard.current.Press(key); Frames(3); }
 
-    /// <summary>Opens the Wait window and waits the given hours to the end of the handoff.</summary>
-    internal void Wait(string hours)
+    /// <summary>Opens the Wait window and starts waiting the given hours.</summary>
+    internal void StartWait(string hours)
     {
         Press(Key.T);
         City.Type("hours", hours);
         City.Click("WAIT");
+    }
+
+    /// <summary>Waits the given hours to the end of the handoff.</summary>
+    internal void Wait(string hours)
+    {
+        StartWait(hours);
         FramesUntil(() => !TimeController.Current.Busy);
     }
 

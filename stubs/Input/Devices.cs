@@ -144,17 +144,6 @@ namespace UnityEngine.InputSystem
                 if (string.Equals(layout, secondLayoutName, StringComparison.OrdinalIgnoreCase)) return true;
             return false;
         }
-
-        public static void EnableDevice(InputDevice device) => Change(device, () => device.enabled = true, InputDeviceChange.Enabled);
-        public static void DisableDevice(InputDevice device) => Change(device, () => device.enabled = false, InputDeviceChange.Disabled);
-        public static void RemoveDevice(InputDevice device) => Change(device, () => device.added = false, InputDeviceChange.Removed);
-        public static void AddDevice(InputDevice device) => Change(device, () => device.added = true, InputDeviceChange.Added);
-
-        static void Change(InputDevice device, Action apply, InputDeviceChange change)
-        {
-            apply();
-            onDeviceChange?.Invoke(device, change);
-        }
     }
 
     public static class InputControlPath

@@ -41,12 +41,10 @@ namespace UnityEngine.UI
     {
         [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
         public Selectable selectOnLeft { get; set; }
         public Selectable selectOnRight { get; set; }
-        public static Navigation defaultNavigation => new() { mode = Mode.Automatic };
     }
 
     public struct ColorBlock
@@ -56,13 +54,6 @@ namespace UnityEngine.UI
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
         public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
-        public float fadeDuration { get; set; }
-        public static ColorBlock defaultColorBlock => new()
-        {
-            normalColor = Color.white, highlightedColor = new(.96f, .96f, .96f), pressedColor = new(.78f, .78f, .78f),
-            selectedColor = new(.96f, .96f, .96f), disabledColor = new(.78f, .78f, .78f, .5f), colorMultiplier = 1f, fadeDuration = .1f,
-        };
     }
 
     public abstract class Graphic : UIBehaviour
@@ -89,8 +80,8 @@ namespace UnityEngine.UI
     public class Selectable : UIBehaviour
     {
         bool isInteractable = true;
-        public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        public Navigation navigation { get; set; }
+        public ColorBlock colors { get; set; }
         public Graphic targetGraphic { get; set; }
 
         /// <summary>Like Unity, a control that stops being interactable loses the event system's selection.</summary>

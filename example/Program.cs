@@ -13,6 +13,7 @@ BepInEx.Paths.ConfigPath = args.Length > 0 ? args[0] : Path.Combine(Environment.
 var plugin = new Plugin();
 plugin.Load();
 City.Create();
+City.Frame();
 Show();
 string line;
 while ((line = Console.ReadLine()) != null)

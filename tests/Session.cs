@@ -24,6 +24,7 @@ internal sealed class Session : IDisposable
         Plugin = new Plugin();
         Plugin.Load();
         if (pluginFirst) City.Create();
+        City.Frame();
         GameLog.Events.Clear();
     }
 

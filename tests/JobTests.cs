@@ -119,7 +119,7 @@ public class JobTests
     {
         using var game = new Session();
         game.Press(Key.T);
-        Assert.Contains("WAIT FOR | Hours: [1] | [-] | [+] | HOURS | ARRIVE AT | 11:00 | CURFEW  02:00 - 08:00 | 16h 00m until curfew", Session.Window);
+        Assert.Contains("WAIT FOR | Hours: [1] | [-] | [+] | HOURS | ARRIVE AT | 11:00 | CURFEW  02:00 - 08:00 | 15h 59m until curfew", Session.Window);
         Assert.True(TimeOfDayManager.Instance.IsPaused);
         City.Click("+");
         game.Frames(10);

@@ -50,7 +50,6 @@ namespace Il2CppInterop.Runtime.Injection
     public static class ClassInjector
     {
         static readonly HashSet<Type> registered = new();
-        public static bool IsTypeRegisteredInIl2Cpp(Type type) => registered.Contains(type);
         public static void RegisterTypeInIl2Cpp(Type type) => registered.Add(type);
     }
 }

@@ -32,11 +32,6 @@ namespace UnityEngine
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float step)
-        {
-            var delta = target - current; float length = delta.magnitude;
-            return length <= step || length == 0 ? target : current + delta / length * step;
-        }
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
@@ -66,7 +61,6 @@ namespace UnityEngine
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public float xMin => x;
-        public float yMin => y;
         public Vector2 size => new(width, height);
     }
 

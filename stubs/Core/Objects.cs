@@ -81,7 +81,6 @@ namespace UnityEngine
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void LogException(Il2CppSystem.Exception exception) => Console.WriteLine($"[Unity] Exception: {exception}");
-        public static void Log(object message) => Console.WriteLine($"[Unity] {message}");
     }
 
     public class GameObject : Object

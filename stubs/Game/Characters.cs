@@ -176,7 +176,6 @@ namespace Nivalis
         readonly Dictionary<HumanBodyBones, CharacterTarget> targets = new();
         readonly OverrideableBool disabled = new();
         public CharacterTarget GetTarget(HumanBodyBones bone) => targets.GetValueOrDefault(bone);
-        public void Hold(HumanBodyBones bone, CharacterTarget target) => targets[bone] = target;
         public void StopInteract(Il2CppSystem.Object item, HumanBodyBones bone, bool instant, Transform target) => targets.Remove(bone);
         public void ReleaseTargets() => targets.Clear();
         public OverrideableBool.OverrideLock DisableInteractions(Il2CppSystem.Object owner) => disabled.Override(owner);
@@ -189,7 +188,6 @@ namespace Nivalis
         public BaseGhostView view;
         public PooledElement PooledElement;
         public TargetData Data = new();
-        public void AddReleaseListener(PoolingReleaseListener listener) => listeners.Add(listener);
         public void RemoveReleaseListener(PoolingReleaseListener listener) => listeners.Remove(listener);
 
         public sealed class TargetData : Il2CppSystem.Object { public Transform target; }

@@ -151,8 +151,6 @@ internal static partial class NativeSettings
         AddPreciseValue(setting);
         RegisterRow(row);
         PlaceRow(row, source.gameObject);
-        // Beside its source row.
-        row.transform.SetSiblingIndex(source.transform.GetSiblingIndex() + 1);
         row.SetActive(true);
         settings._elements = settings._elements.Append(setting).ToArray();
         rows.Add(row);
@@ -209,7 +207,6 @@ internal static partial class NativeSettings
         rebind.actionName = waitText ??= new LocObjRef<LocStringSingle>(new LocStringSingle("WAIT"));
         RegisterRow(row);
         PlaceRow(row, source.gameObject);
-        row.transform.SetSiblingIndex(source.transform.GetSiblingIndex() + 1);
         row.SetActive(true);
         settings.controls.Add(rebind);
         rows.Add(row);
@@ -308,6 +305,8 @@ internal static partial class NativeSettings
         // Unity's hierarchy is authoritative; the logical settings list can be
         // cleared during pause-menu shutdown before these rows are destroyed.
         row.transform.SetParent(original.transform.parent, false);
+        // Beside its source row.
+        row.transform.SetSiblingIndex(original.transform.GetSiblingIndex() + 1);
         CopyRect(
             original.GetComponent<RectTransform>(),
             row.GetComponent<RectTransform>());

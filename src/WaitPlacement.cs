@@ -39,8 +39,9 @@ namespace NivalisSlowDays
             // The hit's mask has the single bit of its area.
             float Cost(int mask) => PlacementCosts.Read(BitOperations.TrailingZeroCount(mask), bound, agent.GetAreaCost,
                 UnityEngine.AI.NavMesh.GetAreaCost);
-            float limit = UnityEngine.AI.NavMesh.SamplePositionFilter(Unity(origin), out var start, 0.5f, agent.agentTypeID, agent.areaMask)
-                ? Cost(start.mask) : float.PositiveInfinity;
+            bool onMesh = UnityEngine.AI.NavMesh.SamplePositionFilter(Unity(origin), out var start, 0.5f, agent.agentTypeID, agent.areaMask);
+            // The origin's own area sets the limit, so its projection always passes it.
+            float limit = onMesh ? Cost(start.mask) : float.PositiveInfinity;
             Vector3? Project(Vector3 point) =>
                 UnityEngine.AI.NavMesh.SamplePositionFilter(Unity(point), out var hit, 0.5f, agent.agentTypeID, agent.areaMask) &&
                 Cost(hit.mask) <= limit ? Numerics(hit.position) : null;
@@ -49,7 +50,7 @@ namespace NivalisSlowDays
                 var moved = volume.Offset(point - origin);
                 return !reservations.Overlaps(moved) && !others.Exists(moved.Overlaps);
             }
-            var projected = Project(origin);
+            Vector3? projected = onMesh ? Numerics(start.position) : null;
             Vector3? target = null;
             if (PlacementSearch.CanRetainOrigin(origin, projected, Clear)) target = origin;
             else foreach (var step in PlacementSearch.FindSteps(origin, Project, Clear, found => target = found)) yield return step;

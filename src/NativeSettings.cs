@@ -925,10 +925,14 @@ internal static partial class NativeSettings
             }
 
             // After a failure, InputStatus reports "Failed" with this message until a later
-            // registration succeeds or Shutdown clears it.
-            action = null;
-            reference = null;
-            owner = null;
+            // registration succeeds or Shutdown clears it. A registration published earlier for
+            // another asset is kept, so Shutdown still removes its action and reference.
+            if (action == createdAction)
+            {
+                action = null;
+                reference = null;
+                owner = null;
+            }
             inputReady = false;
             // Aggregate all setup and rollback failures for the UI, while
             // rethrowing the original native setup exception.

@@ -117,7 +117,7 @@ internal sealed class TimeMenu : IDisposable
             var hoursNavigation = hours.navigation; hoursNavigation.mode = Navigation.Mode.None; hours.navigation = hoursNavigation;
             // Arguments are up, down, left, right. Minus and plus sit in the top row and close and
             // wait in the bottom row, and each row wraps left to right.
-            SetNavigation(minus, wait, close, plus, plus); SetNavigation(plus, wait, wait, minus, minus);
+            SetNavigation(minus, close, close, plus, plus); SetNavigation(plus, wait, wait, minus, minus);
             SetNavigation(close, minus, minus, wait, wait); SetNavigation(wait, plus, plus, close, close);
             progress = Label(panelRect, "ESC  /  CLOSE", 0f, -271f, 820f, 24f, 17f, Muted);
             panel.firstSelected = wait.gameObject;

@@ -49,7 +49,7 @@ internal static class TrainSchedulePolicy
             ? wait - stop * (turnaround && !arrivingDirection ? 2f : 1f)
             : wait + travel) * rate;
         // Extra stop time caused by the rate, e.g. stop 10, rate 0.5 without turnaround gives -5.
-        float unserved = stop * multiplier * rate - stop;
+        float unserved = stop * multiplier * rate - stop * multiplier;
         return (duration, unserved);
     }
 }

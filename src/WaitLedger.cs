@@ -16,9 +16,9 @@ internal readonly record struct WaitLedger(int Gain, int Loss, int MealSales, in
     internal int OtherIncome => checked(Gain - MealSales);
     /// <summary>
     /// Losses not counted as shopping or staff pay, as a negative value: loss -300 with shopping
-    /// 100 gives -400.
+    /// 100 gives -200.
     /// </summary>
-    internal int OtherExpenses => checked(0 - Loss - Shopping - StaffPay);
+    internal int OtherExpenses => checked(Loss + Shopping + StaffPay);
 
     internal static WaitLedger Read()
     {

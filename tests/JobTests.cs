@@ -158,8 +158,13 @@ public class JobTests
         using var game = new Session();
         game.Frames(100);
         int start = TimeOfDayManager.TotalGameSeconds;
-        game.Wait("2");
+        game.StartWait("2");
+        var receipts = Singleton<PlayerManager>.Instance.LocalPlayer.PersonalReceipts;
+        receipts.Add(new(-300, Nivalis.Player.ReceiptType.ItemPurchase));
+        receipts.Add(new(-200, Nivalis.Player.ReceiptType.Other));
+        game.FramesUntil(() => !TimeController.Current.Busy);
         Assert.Equal(start + 7200, TimeOfDayManager.TotalGameSeconds);
+        Assert.Contains(game.Log, line => line.Contains("shopping=300;") && line.Contains("otherExpenses=-200;"));
         Assert.Matches(@"Wait complete\. / Cash in: \$\d+\.\d\d   Out: \$\d+\.\d\d   Net: [+-]?\$\d+\.\d\d / Meals: [1-9]\d*   Visits: [1-9]", Session.Window);
         Assert.False(WaitPresentation.Active);
         AssertApartOnTheFloor();

@@ -253,9 +253,10 @@ public class RuleTests
     {
         Assert.Equal((20f, -2.5f), TrainSchedulePolicy.Estimate(30, 10, 5, false, false, 0.5f)); // travelling
         Assert.Equal((12f, 4f), TrainSchedulePolicy.Estimate(0.005f, 10, 4, false, false, 2)); // at the station
-        Assert.Equal((4f, 12f), TrainSchedulePolicy.Estimate(0, 10, 4, true, false, 2)); // turnaround ahead
-        Assert.Equal((12f, 12f), TrainSchedulePolicy.Estimate(0, 10, 4, true, true, 2));
+        Assert.Equal((4f, 8f), TrainSchedulePolicy.Estimate(0, 10, 4, true, false, 2)); // turnaround ahead
+        Assert.Equal((12f, 8f), TrainSchedulePolicy.Estimate(0, 10, 4, true, true, 2));
         Assert.Equal(30f, TrainSchedulePolicy.Estimate(30, -5, 4, false, false, 1).Duration);
+        Assert.Equal(-0.8f, TrainSchedulePolicy.Estimate(0, 10, 4, true, true, 0.9f).Unserved, 3); // turnaround just below 1
 
         Assert.True(CustomerArrivalPolicy.Admit(0.1f, false));
         Assert.False(CustomerArrivalPolicy.Admit(0f, false));

@@ -802,7 +802,7 @@ internal static partial class NativeSettings
             // the last element is the new keyboard binding. The element is a struct: it is copied
             // out, given its ID, and written back, or the change would be lost.
             var keyboardBinding = targetMap.m_Bindings[targetMap.m_Bindings.Length - 1];
-            keyboardBinding.m_Id = "495c85ec-ebbd-47ae-8b9c-91a662d095eb";
+            keyboardBinding.m_Id = BindingJson.WaitId;
             targetMap.m_Bindings[targetMap.m_Bindings.Length - 1] = keyboardBinding;
             createdAction.AddBinding(
                 "<Gamepad>/leftTrigger",
@@ -812,7 +812,7 @@ internal static partial class NativeSettings
             // AddBinding also appends, so the last element is now the gamepad binding. That makes
             // binding index 1 the controller slot that RestoreBinding and SaveBinding use.
             var gamepadBinding = targetMap.m_Bindings[targetMap.m_Bindings.Length - 1];
-            gamepadBinding.m_Id = "73a613ea-91c5-4aac-af1c-ff77e2968d34";
+            gamepadBinding.m_Id = BindingJson.WaitGamepadId;
             targetMap.m_Bindings[targetMap.m_Bindings.Length - 1] = gamepadBinding;
             // The IDs and bindings above were edited directly in the map's internal fields, so its
             // cached lookup is cleared and it is told its setup changed. Without this, lookups can

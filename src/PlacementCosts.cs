@@ -95,7 +95,7 @@ internal static class PlacementCosts
                     float vertical = MathF.Abs(delta.Y), radial = delta.LengthSquared();
                     // Rejects points more than 0.5 off the origin's height, outside Range, or no
                     // nearer than the current best, so the nearest clear point wins.
-                    if (vertical > 0.5f || radial > 3.2f * 3.2f || radial >= score) continue;
+                    if (vertical > 0.5f || radial > Range * Range || radial >= score) continue;
                     if (clear(candidate.Value)) { best = candidate; score = radial; }
                 }
             }

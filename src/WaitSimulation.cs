@@ -44,7 +44,7 @@ internal static class WaitSimulation
     {
         // The game clock moves 0 to 5 seconds per step. With 0, the simulators and actions still
         // run but the clock stays put.
-        if (gameSeconds is < 0 or > 5)
+        if (gameSeconds is < 0 or > WaitPacer.StepSeconds)
             throw new ArgumentOutOfRangeException(nameof(gameSeconds));
 
         float dt = simulationSeconds ?? TimePolicy.SimulationSeconds(gameSeconds);
@@ -209,7 +209,7 @@ internal static class WaitVenueHour
                 int day = record[ghost.Venue];
                 // For example, if the last tick was at 80000 s, 6400 s is added. The addition is
                 // checked, so an overflow throws instead of wrapping.
-                record[ghost.Venue] = checked(day + 86400 - previous.TotalDaySeconds);
+                record[ghost.Venue] = checked(day + TimePolicy.Day - previous.TotalDaySeconds);
             }
         }
 

@@ -45,7 +45,7 @@ namespace NivalisSlowDays {
 			// The enter and exit pair binds only when the constant is exactly 1 and both methods
 			// exist, so a different contract leaves both null.
 			if (clock?.GetField("SimulationContract", BindingFlags.Static | BindingFlags.NonPublic)
-						?.GetRawConstantValue() is int ownerContract && ownerContract == 1 &&
+						?.GetRawConstantValue() is int simulationContract && simulationContract == 1 &&
 					clock.GetMethod("EnterWaitStep", BindingFlags.Static | BindingFlags.NonPublic)
 							is MethodInfo enterMethod &&
 					clock.GetMethod("ExitWaitStep", BindingFlags.Static | BindingFlags.NonPublic)
@@ -57,10 +57,10 @@ namespace NivalisSlowDays {
 			// The view check is resolved separately so either contract can be present without the
 			// other.
 			if (clock?.GetField("PresentationContract", BindingFlags.Static | BindingFlags.NonPublic)
-						?.GetRawConstantValue() is int ability && ability == 1 &&
+						?.GetRawConstantValue() is int presentationContract && presentationContract == 1 &&
 					clock.GetMethod("OwnsWorkerView", BindingFlags.Static | BindingFlags.NonPublic)
-							is MethodInfo ownerMethod) {
-				ownsView = (Func<AgentGhost, bool>)ownerMethod.CreateDelegate(typeof(Func<AgentGhost, bool>));
+							is MethodInfo ownsViewMethod) {
+				ownsView = (Func<AgentGhost, bool>)ownsViewMethod.CreateDelegate(typeof(Func<AgentGhost, bool>));
 			}
 		}
 	}

@@ -435,7 +435,7 @@ internal static partial class NativeSettings
             // Alignment is accepted when the widths and the label's left edge each differ by less
             // than 2 units from the native row, and the label is wider than 50. A zero-width row
             // fails.
-            var leftMatches = row.rect.width > 0f &&
+            var aligned = row.rect.width > 0f &&
                 Math.Abs(row.rect.width - sourceRow.rect.width) < 2f &&
                 label.rect.width > 50f &&
                 Math.Abs(labelLeft - sourceLabelLeft) < 2f;
@@ -444,8 +444,8 @@ internal static partial class NativeSettings
                 $"width={row.rect.width:0.0} native={sourceRow.rect.width:0.0}, " +
                 $"labelWidth={label.rect.width:0.0}, " +
                 $"leftDelta={labelLeft - sourceLabelLeft:0.0}, " +
-                $"aligned={leftMatches}.";
-            if (leftMatches)
+                $"aligned={aligned}.";
+            if (aligned)
             {
                 Plugin.ModLog.LogInfo(message);
             }

@@ -530,7 +530,7 @@ namespace NivalisSlowDays
             {
                 if (presentationSteps != null)
                 {
-                    long start = System.Diagnostics.Stopwatch.GetTimestamp();
+                    long stepsStarted = System.Diagnostics.Stopwatch.GetTimestamp();
                     const double budget = 0.004;
                     // Presentation restoration is spread over frames, taking at most 128 steps or
                     // about 4 ms per frame, to avoid a visible hitch.
@@ -543,7 +543,7 @@ namespace NivalisSlowDays
                             FinishImmediate(completionMessage);
                             return;
                         }
-                        if ((System.Diagnostics.Stopwatch.GetTimestamp() - start) /
+                        if ((System.Diagnostics.Stopwatch.GetTimestamp() - stepsStarted) /
                             (double)System.Diagnostics.Stopwatch.Frequency >= budget) break;
                     }
                     return;
@@ -606,13 +606,13 @@ namespace NivalisSlowDays
             // stops early at the target, when venue work becomes pending, or on a new fault.
             for (int i = 0; i < 512; i++)
             {
-                (float timescale, int seconds, float actionTime) =
+                (float actionSeconds, int seconds, float simulationSeconds) =
                     pacer.Next(now, target);
                 // Checked arithmetic turns an int overflow of the game-second counter into an
                 // exception rather than a wrapped clock.
                 expectedTime = checked(now + seconds);
                 WaitSimulation.Advance(
-                    simulator, TimeOfDayManager.Instance, timescale, seconds, actionTime);
+                    simulator, TimeOfDayManager.Instance, actionSeconds, seconds, simulationSeconds);
                 simulationTicks++;
                 now = TimeOfDayManager.TotalGameSeconds;
                 if (now != expectedTime)

@@ -45,9 +45,9 @@ internal static class TimePolicy
     {
         int remaining = target - current;
         // Chunks end on minute boundaries, so at 59 seconds past the minute the step is 1.
-        int secondBoundary = 60 - SecondsOfDay(current) % 60;
+        int minuteBoundary = 60 - SecondsOfDay(current) % 60;
         int availableInPeriod = AvailableSeconds(current);
-        int chunk = Math.Min(remaining, Math.Min(secondBoundary, availableInPeriod));
+        int chunk = Math.Min(remaining, Math.Min(minuteBoundary, availableInPeriod));
         // Zero means no progress is possible, either because the target is reached or because the
         // curfew has begun.
         return Math.Max(0, chunk);

@@ -18,10 +18,10 @@ internal static class WaitFaults
         active = true;
     }
 
-    internal static void ObserveException(string message, string stack)
+    internal static void ObserveException(string message, string source)
     {
         // Only the first exception during an active wait is kept.
-        if (active && failure == null) failure = message + "\n" + stack;
+        if (active && failure == null) failure = message + "\n" + source;
     }
 
     internal static void ThrowIfFailed()

@@ -10,15 +10,15 @@ internal static class WaitMovement {
     /// where it is when it already stands on the mesh, or when no nearby floor can be confirmed.
     /// </summary>
     internal static void RestoreServiceFloor(Character character) {
-        var service = character.ThisTransform.position;
+        var position = character.ThisTransform.position;
         var agent = character.Movement.Agent;
         // A point within 0.05 of the mesh counts as already on it, so nothing moves.
         if (UnityEngine.AI.NavMesh.SamplePositionFilter(
-                service, out var clearance, 0.05f, agent.agentTypeID, agent.areaMask) &&
-            Vector3.Distance(service, clearance.position) <= 0.05f) return;
+                position, out var hit, 0.05f, agent.agentTypeID, agent.areaMask) &&
+            Vector3.Distance(position, hit.position) <= 0.05f) return;
 
-        var floor = CharacterUtils.DetectFloorPosition(service, 2.5f);
-        float drop = service.y - floor.y;
+        var floor = CharacterUtils.DetectFloorPosition(position, 2.5f);
+        float drop = position.y - floor.y;
         UnityEngine.AI.NavMeshHit confirmed;
         // Only drops between 0.05 and 1.25 are corrected. A character at y=3 over a floor at y=2.5
         // drops 0.5 and is moved, while a drop of 2 is left alone.
@@ -35,7 +35,7 @@ internal static class WaitMovement {
         character.Snap = false;
         Plugin.ModLog.LogInfo(
             $"Wait service floor restored: character={character.name}; " +
-            $"from={service}; position={confirmed.position}.");
+            $"from={position}; position={confirmed.position}.");
     }
 
     /// <summary>
@@ -58,20 +58,20 @@ internal static class WaitMovement {
 
         var route = movement.PathPosition(progress);
         var agent = movement.Agent;
-        UnityEngine.AI.NavMeshHit clearance;
+        UnityEngine.AI.NavMeshHit hit;
         // The route point must lie within 0.1 of the mesh before anything is moved.
         if (!float.IsFinite(route.x) || !float.IsFinite(route.y) ||
             !float.IsFinite(route.z) ||
             !UnityEngine.AI.NavMesh.SamplePositionFilter(
-                route, out clearance, 0.1f, agent.agentTypeID, agent.areaMask) ||
-            Vector3.Distance(route, clearance.position) > 0.1f)
+                route, out hit, 0.1f, agent.agentTypeID, agent.areaMask) ||
+            Vector3.Distance(route, hit.position) > 0.1f)
             throw new System.InvalidOperationException(
                 $"Wait movement route position is off mesh for {character.name}: {route}.");
         if (agent.isActiveAndEnabled && agent.isOnNavMesh &&
-            !agent.Warp(clearance.position))
+            !agent.Warp(hit.position))
             throw new System.InvalidOperationException(
                 "Wait movement warp failed for " + character.name + ".");
-        character.ThisTransform.position = clearance.position;
+        character.ThisTransform.position = hit.position;
         character.Snap = false;
     }
 }

@@ -32,7 +32,7 @@ namespace NivalisSlowDays
         /// Next step: presentation seconds, whole units committed now, and the
         /// step's length divided by 60. The carried fraction stays for the next step.
         /// </summary>
-        internal (float pace, int wholeMinutes, float rawGameSeconds) Next(
+        internal (float pace, int wholeSeconds, float simulationSeconds) Next(
                 int current, int target)
         {
             // With the defaults, 60 × 1 means 60 game seconds pass per real second.
@@ -51,14 +51,14 @@ namespace NivalisSlowDays
                     "Wait step has no remaining time.");
             this.pendingGameSeconds += gameSeconds;
             // The epsilon keeps float error from dropping a unit, so 0.9999999999 floors to 1.
-            int wholeMinutes = (int)Math.Floor(this.pendingGameSeconds + 1e-9);
+            int wholeSeconds = (int)Math.Floor(this.pendingGameSeconds + 1e-9);
             // The leftover fraction carries into the next call. For example, 2.5 pending commits 2
             // and keeps 0.5.
             this.pendingGameSeconds = Math.Max(0,
-                this.pendingGameSeconds - wholeMinutes);
+                this.pendingGameSeconds - wholeSeconds);
             // Real seconds this step should last. For example, 5 / 60 ≈ 0.083.
             float pace = (float)(gameSeconds / gameRate);
-            return (pace, wholeMinutes, (float)(gameSeconds / 60.0));
+            return (pace, wholeSeconds, (float)(gameSeconds / 60.0));
         }
     }
 }

@@ -80,10 +80,10 @@ public class RuleTests
         double handed = 0;
         while (TimePolicy.Step(current, 130) > 0 && steps++ < 1000)
         {
-            var (pace, whole, raw) = pacer.Next(current, 130);
+            var (pace, whole, simulation) = pacer.Next(current, 130);
             Assert.InRange(pace, 0f, 0.25f + 1e-6f);
             current += whole;
-            handed += raw * 60.0;
+            handed += simulation * 60.0;
         }
         Assert.Equal(130, current);
         Assert.Equal(130, handed, 3);

@@ -736,8 +736,7 @@ internal static partial class NativeSettings
             // Subscriptions that were stopped earlier are discarded so WatchDevices builds fresh
             // delegates. Active ones are kept, so a re-registration does not subscribe the same
             // handlers twice.
-            var staleSubscriptions = inputSubscriptions;
-            if (staleSubscriptions != null && !staleSubscriptions.Active)
+            if (inputSubscriptions != null && !inputSubscriptions.Active)
             {
                 inputSubscriptions.Stop();
                 inputSubscriptions = null;

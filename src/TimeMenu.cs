@@ -78,7 +78,7 @@ internal sealed class TimeMenu : IDisposable
             // The game's world-state strip is cloned rather than rebuilt, so the copy looks like
             // the live HUD. The matching text labels are recorded in hudLabels.
             foreach (var childName in new[] { "NavigationGraphic", "TimeDisplay", "MoneyWrapper", "Date", "TimerIcon" })
-                CopyVisualTree(((Component)source.transform.Find(childName)).Cast<RectTransform>(), hudRow);
+                CopyVisualTree(source.transform.Find(childName).Cast<RectTransform>(), hudRow);
             // Single requires that each source label was copied exactly once; otherwise
             // construction throws and the catch cleans up.
             hudTime = hudLabels.Single(x => x.Original == source.timeTMP).Copy; hudDay = hudLabels.Single(x => x.Original == source.dayTMP).Copy; hudMoney = hudLabels.Single(x => x.Original == source.moneyDisplay.valueText).Copy;

@@ -37,7 +37,7 @@ namespace NivalisSlowDays
         {
             // With the defaults, 60 × 1 means 60 game seconds pass per real second.
             double gameRate = (double)this.nativeClockMultiplier *
-                              (double)this.clockRate;
+                              this.clockRate;
             // Time already handed out but not yet committed as whole units is subtracted, so the
             // steps never overshoot the target.
             double remaining = TimePolicy.Step(current, target) -

@@ -95,7 +95,7 @@ internal sealed class WaitShortcut
                         var button = matches[index]?.TryCast<ButtonControl>();
                         // Only button controls count. A path that matches axes or other controls
                         // resolves to no buttons.
-                        if (button != null) resolved.Add(new ResolvedButton(button!, button!.device));
+                        if (button != null) resolved.Add(new ResolvedButton(button, button.device));
                     }
                 }
                 catch (Exception error)

@@ -54,8 +54,8 @@ internal static class WaitSimulation
         if (!float.IsFinite(actionSeconds) || actionSeconds <= 0f)
             throw new ArgumentOutOfRangeException(nameof(actionSeconds));
 
-        // The original array is kept so the finally block can put it back after line 215 empties
-        // it.
+        // The original array is kept so the finally block can put it back after the clock step
+        // empties it.
         var saved = simulator.simulators;
         var viewFlags = new List<(AgentViewSimulator View, bool ForceSimulate)>();
         foreach (var simulatorEntry in saved)

@@ -20,7 +20,7 @@ internal static partial class NativeSettings
 {
     private static readonly List<ControlsSettingsUI> pendingControls = new();
     private static readonly List<GameObject> inputStatusRows = new();
-    private static readonly WaitShortcut controls = new((message, ex) => Plugin.ModLog.LogError($"{message}\n{ex}"));
+    private static readonly WaitShortcut shortcut = new((message, ex) => Plugin.ModLog.LogError($"{message}\n{ex}"));
     private static readonly List<GameObject> rows = new();
     private static readonly Dictionary<int, CanvasBehaviourManager> canvasOwners = new();
     private static readonly List<RowCheck> layoutChecks = new();
@@ -55,12 +55,12 @@ internal static partial class NativeSettings
             {
                 // When devices change, cached binding data is cleared and a label refresh is
                 // deferred to the next CheckVisibleLayouts on the main update path.
-                controls.Clear();
+                shortcut.Clear();
                 refreshBindingDisplays = true;
             });
             // After a rebind completes or is cancelled, only the cache needs clearing. The rebind
             // UI updates its own label.
-            bindingChanged = (Il2CppSystem.Action)new System.Action(controls.Clear);
+            bindingChanged = (Il2CppSystem.Action)new System.Action(shortcut.Clear);
             inputSubscriptions = new WaitInputSubscriptions(
                 () => InputSystem.onDeviceChange += deviceChanged,
                 () => InputSystem.onDeviceChange -= deviceChanged,
@@ -75,7 +75,7 @@ internal static partial class NativeSettings
 
     internal static void RestoreBinding()
     {
-        controls.Clear();
+        shortcut.Clear();
         if (action == null)
         {
             return;
@@ -95,9 +95,9 @@ internal static partial class NativeSettings
 
         // The bindings are read back after refreshing, so a rebind made through the native
         // Controls UI is what gets saved.
-        controls.RefreshBindings(action);
-        var keyboard = controls.BindingPath(action, 0);
-        var gamepad = controls.BindingPath(action, 1);
+        shortcut.RefreshBindings(action);
+        var keyboard = shortcut.BindingPath(action, 0);
+        var gamepad = shortcut.BindingPath(action, 1);
         // The config file is written only when a path actually changed, which avoids a disk write
         // on every save call.
         if (keyboard == Plugin.BindingPath.Value &&
@@ -118,7 +118,7 @@ internal static partial class NativeSettings
     /// </summary>
     internal static bool Pressed =>
         inputReady && action != null && inputSubscriptions?.Active == true &&
-        controls.PollBindings(action);
+        shortcut.PollBindings(action);
     /// <summary>
     /// Adds the clock-rate row once per gameplay screen (BeforeDisplay runs on every show): a copy
     /// of one of its slider rows, covering 0 to 2 in tenths, with an exact text field.
@@ -384,17 +384,17 @@ internal static partial class NativeSettings
             {
                 continue;
             }
-            // The owner's canvas state distinguishes background items from
+            // The canvas owner's state distinguishes background items from
             // the open Settings panel.
-            if (!canvasOwners.TryGetValue(check.Row.GetInstanceID(), out var owner) ||
-                owner == null)
+            if (!canvasOwners.TryGetValue(check.Row.GetInstanceID(), out var canvasOwner) ||
+                canvasOwner == null)
             {
                 continue;
             }
 
             // When the row is hidden or its canvas is off, the check resets so the next time it is
             // shown gets measured again.
-            if (!check.Row.activeInHierarchy || !owner.GetCanvasIsEnabled())
+            if (!check.Row.activeInHierarchy || !canvasOwner.GetCanvasIsEnabled())
             {
                 check.VisibleFrame = -1;
                 // Native settings reuses row objects as the pause UI opens and
@@ -563,7 +563,7 @@ internal static partial class NativeSettings
     {
         StopInputWatch();
         FinishInputRollback();
-        controls.Clear();
+        shortcut.Clear();
         refreshBindingDisplays = false;
         foreach (var row in rows)
         {
@@ -835,7 +835,7 @@ internal static partial class NativeSettings
             owner = asset;
             inputReady = true;
             inputFailure = null;
-            controls.Clear();
+            shortcut.Clear();
             try
             {
                 foreach (var row in rows)
